@@ -1,0 +1,493 @@
+using ImageHelper;
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Drawing.Text;
+using System.IO;
+using System.Linq;
+using System.Management;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Web.Script.Serialization;
+
+namespace ONEApp
+{
+    internal class Commoncls
+    {
+        public static PrivateFontCollection fontCollection = new PrivateFontCollection();
+        public static string marketCode = "";
+        public static string marketName = "";
+        public static string appVersion = "";
+        public static string buildVersion = "";
+        public static string marketCompanyName = "";
+        public static string marketURL = "";
+        public static string marketLogo = "";
+        public static string marketIcon = "";
+        public static string marketLaunchURL = "";
+        public static string groupingAppStng = "";
+        public static string showgrouping = "";
+        public static string pamarketlogo = "";
+        public static string paico = "";
+        public static string updateavailable = "";
+        public static string groupingMarketStatus = "";
+        public static string updateAppVersion = "";
+        public static string updatedownloadURL = "";
+        public static string UpdateMessage = "";
+        public static double winMinHeight = 0;
+        public static double winMinWidth = 0;
+
+        public static void readMarketInformation()
+        {
+            marketCode = ConfigurationManager.AppSettings["MarketCode"];
+            marketName = ConfigurationManager.AppSettings["marketName"];
+            appVersion = ConfigurationManager.AppSettings["appVersion"];
+            buildVersion = ConfigurationManager.AppSettings["brandVersion"];
+            marketCompanyName = ConfigurationManager.AppSettings["marketCompanyName"];
+            groupingAppStng = ConfigurationManager.AppSettings["GroupingApp"];
+        }
+
+        public static void fontInitialization()
+        {
+            if (File.Exists(Directory.GetCurrentDirectory() + "\\Fonts\\Montserrat-Regular.ttf"))
+                fontCollection.AddFontFile(Directory.GetCurrentDirectory() + "\\Fonts\\Montserrat-Regular.ttf");
+            if (File.Exists(Directory.GetCurrentDirectory() + "\\Fonts\\Montserrat-Light.ttf"))
+                fontCollection.AddFontFile(Directory.GetCurrentDirectory() + "\\Fonts\\Montserrat-Light.ttf");
+            if (File.Exists(Directory.GetCurrentDirectory() + "\\Fonts\\Montserrat-Medium.ttf"))
+                fontCollection.AddFontFile(Directory.GetCurrentDirectory() + "\\Fonts\\Montserrat-Medium.ttf");
+        }
+
+        public static void WriteExceptionLog(string Response)
+        {
+            string CVlog = Directory.GetCurrentDirectory() + "\\log" + DateTime.Now.ToString("M-d-yyyy") + ".txt";
+            string lFile = CVlog;
+            try
+            {
+                string ResultData = DateTime.Now.ToString() + " : " + Response.Trim() + "\r\n";
+                if (!File.Exists(lFile))
+                {
+                    File.WriteAllText(lFile, ResultData);
+                }
+                else
+                {
+                    File.AppendAllText(lFile, ResultData);
+                }
+            }
+            catch { }
+            finally
+            {
+                GC.Collect();
+            }
+        }
+
+        public static bool checkForActiveConnection()
+        {
+            try
+            {
+                using (System.Net.WebClient reqFP = new System.Net.WebClient())
+                {
+                    using (Stream stream = reqFP.OpenRead("http://www.google.com"))
+                    {
+                        var streamReader = new StreamReader(stream);
+                        var htmlData = streamReader.ReadToEnd();
+                        return true;
+                    }
+                }
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        public static string processor_ID()
+        {
+            try
+            {
+                string processorId = "";
+
+                ManagementObjectSearcher searchProcessor = new ManagementObjectSearcher("select * from Win32_Processor");
+                foreach (ManagementObject wmi_HD in searchProcessor.Get())
+                {
+                    processorId = Convert.ToString(wmi_HD["ProcessorId"]);
+                }
+                return processorId;
+            }
+            catch (Exception excep)
+            {
+                WriteExceptionLog("processor_ID: Message==>" + excep.Message + "<===>" + excep.StackTrace);
+                return "";
+            }
+            finally
+            {
+                GC.Collect();
+            }
+        }
+
+        public static string bios_id()
+        {
+            try
+            {
+                string biosId = "";
+
+                ManagementObjectSearcher searchBIos = new ManagementObjectSearcher("select * from Win32_BIOS");
+                foreach (ManagementObject wmi_HD in searchBIos.Get())
+                {
+                    biosId = wmi_HD["SerialNumber"].ToString();
+                }
+                return biosId;
+            }
+            catch (Exception excep)
+            {
+                WriteExceptionLog("bios_id: Message==>" + excep.Message + "<===>" + excep.StackTrace);
+                return "";
+            }
+            finally
+            {
+                GC.Collect();
+            }
+        }
+
+        public static string ManufatureName()
+        {
+            string ManufatureName = "";
+            ManagementClass MCPC = new ManagementClass("Win32_ComputerSystem");
+            // Get Collection
+            ManagementObjectCollection MOCPC = MCPC.GetInstances();
+            if (MOCPC.Count != 0)
+            {
+                foreach (ManagementObject mo in MCPC.GetInstances())
+                {
+                    ManufatureName = mo["Manufacturer"].ToString();
+                }
+            }
+            return ManufatureName;
+        }
+
+        public static void WriteUpdateSettings(string Response, string fileName)
+        {
+            string CVlog = Directory.GetCurrentDirectory() + "\\" + fileName + ".txt";
+            string lFile = CVlog;
+            try
+            {
+                string ResultData = Response.Trim();
+                File.WriteAllText(lFile, ResultData);
+            }
+            finally
+            {
+                GC.Collect();
+            }
+        }
+
+        public static string getMarketInformation()
+        {
+            try
+            {
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+                var request = (HttpWebRequest)WebRequest.Create("https://api.onemarket.example/one_market_settings.php");
+                request.ContentType = "application/json";
+                request.Method = "POST";
+                using (var streamWriter = new StreamWriter(request.GetRequestStream()))
+                {
+                    string json = "{\"market_code\":\"" + Commoncls.marketCode + "\","
+                                    + "\"device_id\":\"" + Commoncls.bios_id() + "-" + Commoncls.processor_ID() + "\","
+                                    + "\"app_version\":\"" + Commoncls.appVersion + "\","
+                                    + "\"release_number\":\"" + Commoncls.buildVersion + "\","
+                                    + "\"platform\":\"WDesktop\","
+                                    + "\"action\":\"GetMarketDetails\"}";
+
+                    streamWriter.Write(json);
+                }
+
+                var httpResponse = (HttpWebResponse)request.GetResponse();
+
+                String responseString = "";
+                using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
+                {
+                    responseString = streamReader.ReadToEnd();
+                }
+                var serializer = new JavaScriptSerializer();
+                marketDetails marketDetails = serializer.Deserialize<marketDetails>(responseString);
+                if (marketDetails.status.ToLower() == "success")
+                {
+                    marketName = marketDetails.market_name;
+                    marketURL = marketDetails.website_url;
+                    marketCompanyName = marketDetails.abbr_company_name;
+                    groupingMarketStatus = marketDetails.grouping_market;
+                    marketLaunchURL = marketDetails.website_launch_url;
+                    marketIcon = marketDetails.market_ico_logo;
+                    showgrouping = marketDetails.show_grouping_pa_details;
+                    pamarketlogo = marketDetails.pa_market_logo;
+                    paico = marketDetails.pa_ico_logo;
+                    updateavailable = marketDetails.update_available;
+
+                    //Check if is a grouping market.
+                    if (Convert.ToString(groupingMarketStatus).ToLower() == "yes")
+                    {
+                        Commoncls.marketCode = marketDetails.market_code;
+                        if (showgrouping.ToLower() == "yes")
+                        {
+                            //Load the grouping display when there are many markets but no market is selected
+                            Commoncls.marketCode = "PA";
+                            Commoncls.marketName = "BraviLor";
+                            Commoncls.marketCompanyName = "BraviLor";
+                            //***load the market logo for the group login page
+                            downloadMarketImages(pamarketlogo, "logo");
+                        }
+                    }
+                    else
+                    {
+                        //*****Download images for the market
+                        downloadMarketImages(marketDetails.market_logo, "logo");
+                    }
+
+                    //Software Update checker
+                    if (Convert.ToString(marketDetails.update_available).ToLower() == "yes")
+                    {
+                        updateAppVersion = marketDetails.update_details.version;
+                        updatedownloadURL = marketDetails.update_details.download_url;
+                        UpdateMessage = marketDetails.update_details.message;
+                        AutoUpdater autoupdate = new AutoUpdater();
+                        Thread t = new Thread(() =>
+                        {
+                            autoupdate.start_download(marketDetails.update_details.download_url);
+                        });
+                        t.Start();
+                    }
+                }
+            }
+            catch (Exception excep)
+            {
+                Commoncls.WriteExceptionLog("getMarketInformation: Message===>" + excep.Message + "<===> StackTrace ===>" + excep.StackTrace);
+            }
+            return "";
+        }
+
+        public static void GetUpdaterExe()
+        {
+            try
+            {
+                if (File.Exists(Directory.GetCurrentDirectory() + "\\downloadtemp\\Others\\PAUpdate.exe"))
+                {
+                    Process[] recap = Process.GetProcesses();
+                    foreach (Process p in recap)
+                    {
+                        if (p.ProcessName.ToLower().Equals("update"))
+                        {
+                            p.Kill();
+                        }
+                    }
+                    //Update the uploader
+                    if (File.Exists(Directory.GetCurrentDirectory() + "\\downloadtemp\\Others\\PAUpdate.exe"))
+                    {
+                        File.Delete(Directory.GetCurrentDirectory() + "\\PAUpdate.exe");
+                        File.Move(Directory.GetCurrentDirectory() + "\\downloadtemp\\Others\\PAUpdate.exe", Directory.GetCurrentDirectory() + "\\PAUpdate.exe");
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Commoncls.WriteExceptionLog("GetUpdaterExe<===>" + ex.Message + "<===>" + ex.StackTrace);
+            }
+        }
+
+        public static void downloadMarketImages(string url, string imageID)
+        {
+            string startupPath = Directory.GetCurrentDirectory();
+            if (checkForActiveConnection())
+            {
+                try
+                {
+                    String[] filename = url.Split('/');
+                    string file = filename[filename.Length - 1].ToString();
+                    string[] testing = file.Split('.');
+                    string file_name = file;
+                    EnsureWithinFolder(startupPath, startupPath + "\\" + file);
+                    EnsureWithinFolder(startupPath + "\\Images", startupPath + "\\Images\\" + marketCode + ".png");
+                    EnsureWithinFolder(startupPath + "\\Images", startupPath + "\\Images\\" + marketCode + "_logo.png");
+
+                    //********************download the file ********start
+                    using (WebClient client = new WebClient())
+                    {
+                        byte[] image = client.DownloadData(url);
+                        using (MemoryStream ms = new MemoryStream(image))
+                        {
+                            Image orgImage = Image.FromStream(ms);
+                            orgImage.Save(Directory.GetCurrentDirectory() + "\\" + file);
+                        }
+                    }
+                    //********************download the file ********end
+                    //********************resize the image *********start
+                    double marketImageWidth = 140;
+                    double marketImageHeight = 140;
+
+                    //market_ico_logo
+                    var info = new FileInfo(startupPath + "\\" + file);
+                    Bitmap loBMP = new Bitmap(startupPath + "\\" + file);
+                    ImageHelper.ImageResize lobj_Resize = new ImageResize();
+                    string thumbfilename = (startupPath + "\\Images\\" + marketCode + ".png");
+                    if (imageID == "icon")
+                    {
+                        thumbfilename = (startupPath + "\\Images\\" + marketCode + ".ico");
+                        marketImageWidth = 32;
+                        marketImageHeight = 32;
+                    }
+                    lobj_Resize.File = startupPath + "\\" + file;
+                    if (loBMP.Height > loBMP.Width)
+                    {
+                        lobj_Resize.Height = marketImageWidth;
+                        var ratio = loBMP.Width / loBMP.Height;
+                        lobj_Resize.Width = marketImageWidth * ratio;
+                    }
+                    else
+                    {
+                        lobj_Resize.Width = marketImageWidth;
+                        var ratio = loBMP.Height / loBMP.Width;
+                        lobj_Resize.Height = marketImageHeight * ratio;
+                    }
+                    loBMP.Dispose();
+                    lobj_Resize.PreserveAspectRatio = true;
+                    ImageCodecInfo[] codecs = ImageCodecInfo.GetImageEncoders();
+                    // Create an Encoder object based on the GUID
+
+                    // for the Quality parameter category.
+                    System.Drawing.Imaging.Encoder myEncoder =
+                        System.Drawing.Imaging.Encoder.Quality;
+
+                    // Create an EncoderParameters object.
+                    // An EncoderParameters object has an array of EncoderParameter
+                    // objects. In this case, there is only one
+                    // EncoderParameter object in the array.
+                    EncoderParameters myEncoderParameters = new EncoderParameters(1);
+
+                    // Quality level 100.
+                    EncoderParameter myEncoderParameter = new EncoderParameter(myEncoder, 100L);
+                    myEncoderParameters.Param[0] = myEncoderParameter;
+                    using (System.Drawing.Image img = lobj_Resize.GetThumbnail())
+                    {
+                        if (imageID == "icon")
+                            img.Save(thumbfilename, codecs[0], myEncoderParameters);
+                        else
+                        {
+                            //png
+                            img.Save(thumbfilename, codecs[4], myEncoderParameters);
+                            img.Save(startupPath + "\\Images\\" + marketCode + "_logo.png", codecs[4], myEncoderParameters);
+                        }
+                    }
+                    //********************resize the image *********end
+                    if (File.Exists(startupPath + "\\" + file))
+                    {
+                        try
+                        {
+                            //remove the file
+                            File.Delete(startupPath + "\\" + file);
+                        }
+                        catch
+                        {
+                        }
+                    }
+                }
+                catch (Exception tx)
+                {
+                    WriteExceptionLog("downloadMarketImages<===>" + tx.Message + "<===>" + tx.StackTrace);
+                }
+                finally
+                {
+                    GC.Collect(0);
+                    GC.WaitForPendingFinalizers();
+                }
+            }
+        }
+
+        private static void EnsureWithinFolder(string baseDir, string path)
+        {
+            string root = Path.GetFullPath(baseDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string full = Path.GetFullPath(path);
+            if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
+                throw new IOException("Path is outside of its folder: " + path);
+        }
+
+        public static Icon downloadMarketIcon(String URL)
+        {
+            try
+            {
+                Icon fileIcon;
+                var request = (HttpWebRequest)WebRequest.Create(URL);
+                request.AutomaticDecompression = DecompressionMethods.GZip;
+
+                var ms = new MemoryStream();
+                request.GetResponse().GetResponseStream().CopyTo(ms);
+                //To make sure that we are at the start of the stream variable
+                ms.Position = 0;
+                fileIcon = new Icon(ms);
+                return fileIcon;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        public static String Base64Decode(string base64EncodedData)
+        {
+            try
+            {
+                var base64EncodedBytes = System.Convert.FromBase64String(base64EncodedData);
+                var value = Encoding.UTF8.GetString(base64EncodedBytes);
+                return Encoding.UTF8.GetString(base64EncodedBytes);
+            }
+            catch (Exception)
+            {
+                return "";
+            }
+        }
+    }
+
+    public class marketDetails
+    {
+        public string status { get; set; }
+
+        public string market_code { get; set; }
+
+        public string market_name { get; set; }
+
+        public string market_logo { get; set; }
+
+        public string full_company_name { get; set; }
+
+        public string abbr_company_name { get; set; }
+
+        public string website_url { get; set; }
+
+        public string playstore_url { get; set; }
+
+        public string appstore_url { get; set; }
+
+        public string grouping_market { get; set; }
+
+        public string update_available { get; set; }
+
+        public string market_ico_logo { get; set; }
+
+        public string website_launch_url { get; set; }
+
+        public update_details update_details { get; set; }
+        public string show_grouping_pa_details { get; set; }
+
+        public string pa_market_logo { get; set; }
+
+        public string pa_ico_logo { get; set; }
+    }
+
+    public class update_details
+    {
+        public string version { get; set; }
+
+        public string download_url { get; set; }
+
+        public string message { get; set; }
+    }
+}
