@@ -89,7 +89,7 @@ namespace ONEApp
             {
                 using (System.Net.WebClient reqFP = new System.Net.WebClient())
                 {
-                    using (Stream stream = reqFP.OpenRead("http://www.google.com"))
+                    using (Stream stream = reqFP.OpenRead(ConfigurationManager.AppSettings["ConnectionCheckURL"]))
                     {
                         var streamReader = new StreamReader(stream);
                         var htmlData = streamReader.ReadToEnd();
@@ -187,7 +187,7 @@ namespace ONEApp
             try
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                var request = (HttpWebRequest)WebRequest.Create("https://api.onemarket.example/one_market_settings.php");
+                var request = (HttpWebRequest)WebRequest.Create(ConfigurationManager.AppSettings["MarketSettingsURL"]);
                 request.ContentType = "application/json";
                 request.Method = "POST";
                 using (var streamWriter = new StreamWriter(request.GetRequestStream()))
@@ -316,7 +316,7 @@ namespace ONEApp
                         using (MemoryStream ms = new MemoryStream(image))
                         {
                             Image orgImage = Image.FromStream(ms);
-                            orgImage.Save(Directory.GetCurrentDirectory() + "\\" + file);
+                            orgImage.Save(Path.Combine(startupPath, file));
                         }
                     }
                     //********************download the file ********end
@@ -326,26 +326,26 @@ namespace ONEApp
 
                     //market_ico_logo
                     var info = new FileInfo(startupPath + "\\" + file);
-                    Bitmap loBMP = new Bitmap(startupPath + "\\" + file);
+                    Bitmap loBMP = new Bitmap(Path.Combine(startupPath, file));
                     ImageHelper.ImageResize lobj_Resize = new ImageResize();
-                    string thumbfilename = (startupPath + "\\Images\\" + marketCode + ".png");
+                    string thumbfilename = Path.Combine(startupPath, "Images", marketCode + ".png");
                     if (imageID == "icon")
                     {
-                        thumbfilename = (startupPath + "\\Images\\" + marketCode + ".ico");
+                        thumbfilename = Path.Combine(startupPath, "Images", marketCode + ".ico");
                         marketImageWidth = 32;
                         marketImageHeight = 32;
                     }
-                    lobj_Resize.File = startupPath + "\\" + file;
+                    lobj_Resize.File = Path.Combine(startupPath, file);
                     if (loBMP.Height > loBMP.Width)
                     {
                         lobj_Resize.Height = marketImageWidth;
-                        var ratio = loBMP.Width / loBMP.Height;
+                        var ratio = (double)loBMP.Width / loBMP.Height;
                         lobj_Resize.Width = marketImageWidth * ratio;
                     }
                     else
                     {
                         lobj_Resize.Width = marketImageWidth;
-                        var ratio = loBMP.Height / loBMP.Width;
+                        var ratio = (double)loBMP.Height / loBMP.Width;
                         lobj_Resize.Height = marketImageHeight * ratio;
                     }
                     loBMP.Dispose();
@@ -374,7 +374,7 @@ namespace ONEApp
                         {
                             //png
                             img.Save(thumbfilename, codecs[4], myEncoderParameters);
-                            img.Save(startupPath + "\\Images\\" + marketCode + "_logo.png", codecs[4], myEncoderParameters);
+                            img.Save(Path.Combine(startupPath, "Images", marketCode + "_logo.png"), codecs[4], myEncoderParameters);
                         }
                     }
                     //********************resize the image *********end
