@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using ONEApp;
 using Xunit;
@@ -16,6 +17,7 @@ namespace ONEApp.Tests
     public class StandIn : IDisposable
     {
         public readonly string Url;
+        public readonly StringBuilder Output = new StringBuilder();
         readonly int port;
         Process server;
 
@@ -38,7 +40,9 @@ namespace ONEApp.Tests
 
         public void Start()
         {
-            server = Process.Start(new ProcessStartInfo("python3", "../../../../stubs/market_server.py " + port) { UseShellExecute = false });
+            server = Process.Start(new ProcessStartInfo("python3", "../../../../stubs/market_server.py " + port) { UseShellExecute = false, RedirectStandardOutput = true });
+            server.OutputDataReceived += (sender, line) => { lock (Output) Output.AppendLine(line.Data); };
+            server.BeginOutputReadLine();
             Assert.True(CommonclsTests.WaitFor(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch (SocketException) { return false; } }));
         }
 
@@ -193,6 +197,19 @@ namespace ONEApp.Tests
             {
                 standIn.Start();
             }
+        }
+
+        [Fact]
+        public void DeviceIdentity_ComesFromTheManagementDataAndIsSentAsDeviceId()
+        {
+            Assert.Equal("STANDIN-BIOS-0001", Commoncls.bios_id());
+            Assert.Equal("BFEBFBFF000906EA", Commoncls.processor_ID());
+            Assert.Equal("Stand-in Machines", Commoncls.ManufatureName());
+
+            Commoncls.readMarketInformation();
+            Commoncls.marketCode = "DEV";
+            Commoncls.getMarketInformation();
+            Assert.True(WaitFor(() => { lock (standIn.Output) return standIn.Output.ToString().Contains("market_code=DEV device_id=STANDIN-BIOS-0001-BFEBFBFF000906EA"); }));
         }
 
         [Fact]
