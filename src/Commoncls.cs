@@ -109,10 +109,12 @@ namespace ONEApp
             {
                 string processorId = "";
 
-                ManagementObjectSearcher searchProcessor = new ManagementObjectSearcher("select * from Win32_Processor");
-                foreach (ManagementObject wmi_HD in searchProcessor.Get())
+                using (ManagementObjectSearcher searchProcessor = new ManagementObjectSearcher("select * from Win32_Processor"))
+                using (ManagementObjectCollection processors = searchProcessor.Get())
+                foreach (ManagementObject wmi_HD in processors)
                 {
                     processorId = Convert.ToString(wmi_HD["ProcessorId"]);
+                    wmi_HD.Dispose();
                 }
                 return processorId;
             }
@@ -133,10 +135,12 @@ namespace ONEApp
             {
                 string biosId = "";
 
-                ManagementObjectSearcher searchBIos = new ManagementObjectSearcher("select * from Win32_BIOS");
-                foreach (ManagementObject wmi_HD in searchBIos.Get())
+                using (ManagementObjectSearcher searchBIos = new ManagementObjectSearcher("select * from Win32_BIOS"))
+                using (ManagementObjectCollection bioses = searchBIos.Get())
+                foreach (ManagementObject wmi_HD in bioses)
                 {
                     biosId = wmi_HD["SerialNumber"].ToString();
+                    wmi_HD.Dispose();
                 }
                 return biosId;
             }
@@ -275,9 +279,10 @@ namespace ONEApp
                     Process[] recap = Process.GetProcesses();
                     foreach (Process p in recap)
                     {
-                        if (p.ProcessName.ToLower().Equals("update"))
+                        if (p.ProcessName.ToLower().Equals("paupdate"))
                         {
                             p.Kill();
+                            p.WaitForExit();
                         }
                     }
                     //Update the uploader
@@ -315,8 +320,8 @@ namespace ONEApp
                         byte[] image = client.DownloadData(url);
                         using (MemoryStream ms = new MemoryStream(image))
                         {
-                            Image orgImage = Image.FromStream(ms);
-                            orgImage.Save(Path.Combine(startupPath, file));
+                            using (Image orgImage = Image.FromStream(ms))
+                                orgImage.Save(Path.Combine(startupPath, file));
                         }
                     }
                     //********************download the file ********end
@@ -419,7 +424,9 @@ namespace ONEApp
                 request.AutomaticDecompression = DecompressionMethods.GZip;
 
                 var ms = new MemoryStream();
-                request.GetResponse().GetResponseStream().CopyTo(ms);
+                using (var response = request.GetResponse())
+                using (var stream = response.GetResponseStream())
+                    stream.CopyTo(ms);
                 //To make sure that we are at the start of the stream variable
                 ms.Position = 0;
                 fileIcon = new Icon(ms);

@@ -164,8 +164,11 @@ namespace ONEApp.Tests
         [Fact]
         public void SoftwareUpdate_UnpacksThePackageAndMovesTheUpdater_EvenOverAnEarlierUpdate()
         {
+            string runningUpdater = Path.Combine(Path.GetTempPath(), "PAUpdate");
+            File.Copy("/bin/sleep", runningUpdater, true);
             for (int i = 0; i < 2; i++)
             {
+                var updater = Process.Start(runningUpdater, "60");
                 File.Delete("PAUpdate.exe");
                 File.Delete("updateVersion.txt");
                 Commoncls.readMarketInformation();
@@ -176,6 +179,7 @@ namespace ONEApp.Tests
                 Assert.True(WaitFor(() => File.Exists("updateVersion.txt") && File.Exists("PAUpdate.exe")));
                 Assert.Equal("1.1.0", File.ReadAllText("updateVersion.txt"));
                 Assert.False(File.Exists(Path.Combine("downloadtemp", "Others", "PAUpdate.exe")));
+                Assert.True(updater.HasExited);
             }
         }
 

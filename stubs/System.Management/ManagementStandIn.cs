@@ -1,13 +1,14 @@
 // Stand-in for System.Management (Windows' WMI), which Mono does not implement. It answers
 // "select * from <class>" and class names from wmi.txt beside the program, one line a property:
 // <class>.<property>=<value>. A class with no lines has no instances; a property with no line reads null.
+// It holds no handles, so Dispose has nothing to release.
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 
 namespace System.Management
 {
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         readonly Dictionary<string, string> properties;
 
@@ -17,9 +18,11 @@ namespace System.Management
         }
 
         public object this[string propertyName] => properties.TryGetValue(propertyName, out string value) ? value : null;
+
+        public void Dispose() { }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         readonly List<ManagementObject> instances = new List<ManagementObject>();
 
@@ -40,6 +43,8 @@ namespace System.Management
         public int Count => instances.Count;
 
         public IEnumerator GetEnumerator() => instances.GetEnumerator();
+
+        public void Dispose() { }
     }
 
     public class ManagementClass
@@ -54,7 +59,7 @@ namespace System.Management
         public ManagementObjectCollection GetInstances() => new ManagementObjectCollection(className);
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         readonly string className;
 
@@ -65,5 +70,7 @@ namespace System.Management
         }
 
         public ManagementObjectCollection Get() => new ManagementObjectCollection(className);
+
+        public void Dispose() { }
     }
 }
