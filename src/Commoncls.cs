@@ -62,8 +62,7 @@ namespace ONEApp
 
         public static void WriteExceptionLog(string Response)
         {
-            string CVlog = Directory.GetCurrentDirectory() + "\\log" + DateTime.Now.ToString("M-d-yyyy") + ".txt";
-            string lFile = CVlog;
+            string lFile = Directory.GetCurrentDirectory() + "\\log" + DateTime.Now.ToString("M-d-yyyy") + ".txt";
             try
             {
                 string ResultData = DateTime.Now.ToString() + " : " + Response.Trim() + "\r\n";
@@ -91,8 +90,7 @@ namespace ONEApp
                 {
                     using (Stream stream = reqFP.OpenRead(ConfigurationManager.AppSettings["ConnectionCheckURL"]))
                     {
-                        var streamReader = new StreamReader(stream);
-                        var htmlData = streamReader.ReadToEnd();
+                        new StreamReader(stream).ReadToEnd();
                         return true;
                     }
                 }
@@ -173,8 +171,7 @@ namespace ONEApp
 
         public static void WriteUpdateSettings(string Response, string fileName)
         {
-            string CVlog = Directory.GetCurrentDirectory() + "\\" + fileName + ".txt";
-            string lFile = CVlog;
+            string lFile = Directory.GetCurrentDirectory() + "\\" + fileName + ".txt";
             try
             {
                 string ResultData = Response.Trim();
@@ -229,7 +226,7 @@ namespace ONEApp
                     updateavailable = marketDetails.update_available;
 
                     //Check if is a grouping market.
-                    if (Convert.ToString(groupingMarketStatus).ToLower() == "yes")
+                    if (groupingMarketStatus.ToLower() == "yes")
                     {
                         Commoncls.marketCode = marketDetails.market_code;
                         if (showgrouping.ToLower() == "yes")
@@ -249,7 +246,7 @@ namespace ONEApp
                     }
 
                     //Software Update checker
-                    if (Convert.ToString(marketDetails.update_available).ToLower() == "yes")
+                    if (marketDetails.update_available.ToLower() == "yes")
                     {
                         updateAppVersion = marketDetails.update_details.version;
                         updatedownloadURL = marketDetails.update_details.download_url;
@@ -307,9 +304,7 @@ namespace ONEApp
                 try
                 {
                     String[] filename = url.Split('/');
-                    string file = filename[filename.Length - 1].ToString();
-                    string[] testing = file.Split('.');
-                    string file_name = file;
+                    string file = filename[filename.Length - 1];
                     EnsureWithinFolder(startupPath, startupPath + "\\" + file);
                     EnsureWithinFolder(startupPath + "\\Images", startupPath + "\\Images\\" + marketCode + ".png");
                     EnsureWithinFolder(startupPath + "\\Images", startupPath + "\\Images\\" + marketCode + "_logo.png");
@@ -330,7 +325,6 @@ namespace ONEApp
                     double marketImageHeight = 140;
 
                     //market_ico_logo
-                    var info = new FileInfo(startupPath + "\\" + file);
                     Bitmap loBMP = new Bitmap(Path.Combine(startupPath, file));
                     ImageHelper.ImageResize lobj_Resize = new ImageResize();
                     string thumbfilename = Path.Combine(startupPath, "Images", marketCode + ".png");
@@ -419,7 +413,6 @@ namespace ONEApp
         {
             try
             {
-                Icon fileIcon;
                 var request = (HttpWebRequest)WebRequest.Create(URL);
                 request.AutomaticDecompression = DecompressionMethods.GZip;
 
@@ -429,8 +422,7 @@ namespace ONEApp
                     stream.CopyTo(ms);
                 //To make sure that we are at the start of the stream variable
                 ms.Position = 0;
-                fileIcon = new Icon(ms);
-                return fileIcon;
+                return new Icon(ms);
             }
             catch (Exception)
             {
@@ -443,7 +435,6 @@ namespace ONEApp
             try
             {
                 var base64EncodedBytes = System.Convert.FromBase64String(base64EncodedData);
-                var value = Encoding.UTF8.GetString(base64EncodedBytes);
                 return Encoding.UTF8.GetString(base64EncodedBytes);
             }
             catch (Exception)

@@ -31,7 +31,7 @@ namespace ONEApp
             if (Commoncls.fontCollection.Families.Length > 0)
                 company.Font = new Font(Commoncls.fontCollection.Families[0], 14);
             panel.Controls.Add(company);
-            if (Convert.ToString(Commoncls.updateavailable).ToLower() == "yes")
+            if (Commoncls.updateavailable.ToLower() == "yes")
                 panel.Controls.Add(new Label { Text = Commoncls.UpdateMessage, AutoSize = true });
             form.Controls.Add(panel);
             return form;
