@@ -86,9 +86,9 @@ namespace ONEApp
         {
             try
             {
-                using (System.Net.WebClient reqFP = new System.Net.WebClient())
+                using (System.Net.WebClient client = new System.Net.WebClient())
                 {
-                    using (Stream stream = reqFP.OpenRead(ConfigurationManager.AppSettings["ConnectionCheckURL"]))
+                    using (Stream stream = client.OpenRead(ConfigurationManager.AppSettings["ConnectionCheckURL"]))
                     {
                         new StreamReader(stream).ReadToEnd();
                         return true;
@@ -109,10 +109,10 @@ namespace ONEApp
 
                 using (ManagementObjectSearcher searchProcessor = new ManagementObjectSearcher("select * from Win32_Processor"))
                 using (ManagementObjectCollection processors = searchProcessor.Get())
-                foreach (ManagementObject wmi_HD in processors)
+                foreach (ManagementObject processor in processors)
                 {
-                    processorId = Convert.ToString(wmi_HD["ProcessorId"]);
-                    wmi_HD.Dispose();
+                    processorId = Convert.ToString(processor["ProcessorId"]);
+                    processor.Dispose();
                 }
                 return processorId;
             }
@@ -133,12 +133,12 @@ namespace ONEApp
             {
                 string biosId = "";
 
-                using (ManagementObjectSearcher searchBIos = new ManagementObjectSearcher("select * from Win32_BIOS"))
-                using (ManagementObjectCollection bioses = searchBIos.Get())
-                foreach (ManagementObject wmi_HD in bioses)
+                using (ManagementObjectSearcher searchBios = new ManagementObjectSearcher("select * from Win32_BIOS"))
+                using (ManagementObjectCollection bioses = searchBios.Get())
+                foreach (ManagementObject bios in bioses)
                 {
-                    biosId = wmi_HD["SerialNumber"].ToString();
-                    wmi_HD.Dispose();
+                    biosId = bios["SerialNumber"].ToString();
+                    bios.Dispose();
                 }
                 return biosId;
             }
@@ -156,12 +156,12 @@ namespace ONEApp
         public static string ManufatureName()
         {
             string ManufatureName = "";
-            ManagementClass MCPC = new ManagementClass("Win32_ComputerSystem");
+            ManagementClass computerSystemClass = new ManagementClass("Win32_ComputerSystem");
             // Get Collection
-            ManagementObjectCollection MOCPC = MCPC.GetInstances();
-            if (MOCPC.Count != 0)
+            ManagementObjectCollection computerSystems = computerSystemClass.GetInstances();
+            if (computerSystems.Count != 0)
             {
-                foreach (ManagementObject mo in MCPC.GetInstances())
+                foreach (ManagementObject mo in computerSystemClass.GetInstances())
                 {
                     ManufatureName = mo["Manufacturer"].ToString();
                 }
@@ -273,8 +273,8 @@ namespace ONEApp
             {
                 if (File.Exists(Directory.GetCurrentDirectory() + "\\downloadtemp\\Others\\PAUpdate.exe"))
                 {
-                    Process[] recap = Process.GetProcesses();
-                    foreach (Process p in recap)
+                    Process[] processes = Process.GetProcesses();
+                    foreach (Process p in processes)
                     {
                         if (p.ProcessName.ToLower().Equals("paupdate"))
                         {
